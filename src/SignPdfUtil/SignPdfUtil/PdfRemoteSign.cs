@@ -18,6 +18,7 @@ using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Asn1.Pkcs;
 using System.Security.Cryptography;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace SignPdfUtil
 {
