@@ -287,7 +287,7 @@ namespace SignPdfUtil
         static private Asn1EncodableVector GetTimestamp(byte[] signature)
         {
             #region Custom
-            string tsaURL = "http://tsa.vnpt-ca.vn/tsa";
+            string tsaURL = Settings.Default.TsaUrl;
             var digest = VnptItext.text.pdf.PdfEncryption.DigestComputeHash("SHA1", signature);
 
             TSAClientBouncyCastle tsc = new TSAClientBouncyCastle(tsaURL, null, null);
@@ -300,8 +300,8 @@ namespace SignPdfUtil
             v2.Add(id);
             Asn1EncodableVector v3 = new Asn1EncodableVector();
             seq = (Asn1Sequence)ins.ReadObject();
-            v3.Add(new DerSet(seq));
-            v2.Add(new DerSequence(v3));
+            v3.Add(seq);
+            v2.Add(new DerSet(v3));
             Asn1EncodableVector unauthAtt = new Asn1EncodableVector();
             unauthAtt.Add(new DerSequence(v2));
             return unauthAtt;

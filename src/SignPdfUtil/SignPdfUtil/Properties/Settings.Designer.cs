@@ -12,5 +12,14 @@ namespace SignPdfUtil.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://tsa.vnpt-ca.vn/tsa")]
+        public string TsaUrl {
+            get {
+                return ((string)(this["TsaUrl"]));
+            }
+        }
     }
 }
