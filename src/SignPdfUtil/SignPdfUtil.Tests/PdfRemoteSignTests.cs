@@ -15,7 +15,6 @@ using Xunit;
 
 namespace SignPdfUtil.Tests
 {
-    // One class: PdfRemoteSign keeps its output in one static stream, so signing tests must not run in parallel.
     public class PdfRemoteSignTests
     {
         private static readonly byte[] Pdf = File.ReadAllBytes("data/test.pdf");
@@ -70,7 +69,11 @@ namespace SignPdfUtil.Tests
             Assert.Equal(20, hash.Length);
             Assert.NotNull(sap);
             byte[] signature = PdfRemoteSign.SignDataPdf(hash, cert, null);
+            // A second document prepared before the first is wrapped keeps its own output.
+            PdfSignatureAppearance sap2;
+            byte[] hash2 = PdfRemoteSign.getdigest(Pdf, out sap2);
             AssertSigned(PdfRemoteSign.WrapSign(hash, signature, cert, sap), cert);
+            AssertSigned(PdfRemoteSign.WrapSign(hash2, PdfRemoteSign.SignDataPdf(hash2, cert, null), cert, sap2), cert);
         }
 
         [Fact]

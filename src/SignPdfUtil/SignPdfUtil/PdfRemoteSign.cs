@@ -5,6 +5,7 @@ using System.Linq;
 using VnptItext.text;
 using VnptItext.text.pdf;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Store;
@@ -38,9 +39,10 @@ namespace SignPdfUtil
                 PdfStamper stamper;
                 try
                 {
-                    memory = new MemoryStream();
+                    MemoryStream memory = new MemoryStream();
                     stamper = PdfStamper.CreateSignature(reader,memory, '\0', null, true);
                     sap = stamper.SignatureAppearance;
+                    outputs.Add(sap, memory);
                 }
                 catch (Exception)
                 {
@@ -81,7 +83,8 @@ namespace SignPdfUtil
             return null;
         }
 
-        private static MemoryStream memory = new MemoryStream();
+        // the output stream of each prepared signature, until its WrapSign
+        private static ConditionalWeakTable<PdfSignatureAppearance, MemoryStream> outputs = new ConditionalWeakTable<PdfSignatureAppearance, MemoryStream>();
         //add pk7 to PDF
 
         public static byte[] WrapSign(byte[] hashdata, byte[] signeddata, X509Certificate2 cert, PdfSignatureAppearance sap)
@@ -93,8 +96,10 @@ namespace SignPdfUtil
 
         private static byte[] WrapSign(byte[] pkcs7, PdfSignatureAppearance sap)
         {
+            MemoryStream memory = null;
             try
             {
+                outputs.TryGetValue(sap, out memory);
                 byte[] outc = new byte[csize];
                 PdfDictionary dic2 = new PdfDictionary();
                 Array.Copy(pkcs7, 0, outc, 0, pkcs7.Length);
@@ -108,8 +113,12 @@ namespace SignPdfUtil
             }
             finally
             {
-                memory.Close();
-                memory.Dispose();
+                if (memory != null)
+                {
+                    outputs.Remove(sap);
+                    memory.Close();
+                    memory.Dispose();
+                }
             }
             return null;
         }
