@@ -18,6 +18,7 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.Nist;
 using System.Security.Cryptography;
 using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
@@ -67,7 +68,7 @@ namespace SignPdfUtil
                 Stream s = sap.RangeStream;
                 int read = 0;
                 byte[] buff = new byte[8192];
-                while ((read = s.Read(buff, 0, 8192)) > 0)
+                while ((read = s.Read(buff, 0, buff.Length)) > 0)
                 {
                     sha.TransformBlock(buff, 0, read, buff, 0);
                 }
@@ -239,7 +240,7 @@ namespace SignPdfUtil
             #region Calculate allHash
             var sha256Hasher = new SHA256Managed();
             byte[] hashValue = sha256Hasher.ComputeHash(certificate.RawData);
-            EssCertIDv2 essCertIDv2 = new EssCertIDv2(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(new DerObjectIdentifier("2.16.840.1.101.3.4.2.1")), hashValue);
+            EssCertIDv2 essCertIDv2 = new EssCertIDv2(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(NistObjectIdentifiers.IdSha256), hashValue);
             SigningCertificateV2 signingv2 = new SigningCertificateV2(new EssCertIDv2[] { essCertIDv2 });
 
             Org.BouncyCastle.Asn1.Cms.Attribute hashCertificate =
@@ -300,9 +301,7 @@ namespace SignPdfUtil
             var digest = VnptItext.text.pdf.PdfEncryption.DigestComputeHash("SHA1", signature);
 
             TSAClientBouncyCastle tsc = new TSAClientBouncyCastle(tsaURL, null, null);
-            var oid = "1.2.840.113549.1.9.16.2.14";
-            DerObjectIdentifier id;
-            id = new DerObjectIdentifier(oid);
+            DerObjectIdentifier id = PkcsObjectIdentifiers.IdAASignatureTimeStampToken;
             Asn1InputStream ins = new Asn1InputStream(new MemoryStream(tsc.GetTimeStampToken(digest)));
             Asn1Sequence seq;
             Asn1EncodableVector v2 = new Asn1EncodableVector();
