@@ -91,8 +91,7 @@ namespace SignPdfUtil
         public static byte[] WrapSign(byte[] hashdata, byte[] signeddata, X509Certificate2 cert, PdfSignatureAppearance sap)
         {
             var pkcs7 = CreatePKCS7Data(hashdata, signeddata, cert);
-            var outsign = WrapSign(pkcs7, sap);
-            return outsign;
+            return WrapSign(pkcs7, sap);
         }
 
         private static byte[] WrapSign(byte[] pkcs7, PdfSignatureAppearance sap)
@@ -106,8 +105,7 @@ namespace SignPdfUtil
                 Array.Copy(pkcs7, 0, outc, 0, pkcs7.Length);
                 dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
                 sap.Close(dic2);
-                byte[] outbyte = memory.ToArray();
-                return outbyte;
+                return memory.ToArray();
             }
             catch (Exception)
             {
@@ -142,7 +140,7 @@ namespace SignPdfUtil
             try
             {
                 PdfSignatureAppearance sap = null;
-                byte[] sh = new byte[256];
+                byte[] sh;
                 byte[] hashdata = getdigest(data, out sap);
                 RSACryptoServiceProvider csp;
                 if (keypassword == null)
@@ -182,13 +180,12 @@ namespace SignPdfUtil
             CmsProcessableByteArray msg = new CmsProcessableByteArray(inbyte);
             CmsSignedData signedDataLocal = gen.Generate(msg, signedbyte, true);
             SignerInformationStore sss = signedDataLocal.GetSignerInfos();
-            byte[] mydata = null;
             SignerInformation signerInformation = null;
             foreach (SignerInformation m2 in sss.GetSigners())
             {
                 signerInformation = m2;
             }
-            mydata = signerInformation.GetSignature();
+            byte[] mydata = signerInformation.GetSignature();
             #endregion
 
             Asn1EncodableVector vector2 = GetTimestamp(mydata);
