@@ -73,9 +73,9 @@ namespace SignPdfUtil
                     sha.TransformBlock(buff, 0, read, buff, 0);
                 }
                 sha.TransformFinalBlock(buff, 0, 0);
-                byte[] pk = sha.Hash;
+                byte[] hash = sha.Hash;
                 s.Close();
-                return pk;
+                return hash;
             }
             catch (Exception)
             {
@@ -179,11 +179,11 @@ namespace SignPdfUtil
             gen.AddCertificates(x509Certs);
             CmsProcessableByteArray msg = new CmsProcessableByteArray(inbyte);
             CmsSignedData signedDataLocal = gen.Generate(msg, signedbyte, true);
-            SignerInformationStore sss = signedDataLocal.GetSignerInfos();
+            SignerInformationStore signerInfos = signedDataLocal.GetSignerInfos();
             SignerInformation signerInformation = null;
-            foreach (SignerInformation m2 in sss.GetSigners())
+            foreach (SignerInformation signer in signerInfos.GetSigners())
             {
-                signerInformation = m2;
+                signerInformation = signer;
             }
             byte[] mydata = signerInformation.GetSignature();
             #endregion
@@ -301,14 +301,14 @@ namespace SignPdfUtil
             DerObjectIdentifier id = PkcsObjectIdentifiers.IdAASignatureTimeStampToken;
             Asn1InputStream ins = new Asn1InputStream(new MemoryStream(tsc.GetTimeStampToken(digest)));
             Asn1Sequence seq;
-            Asn1EncodableVector v2 = new Asn1EncodableVector();
-            v2.Add(id);
-            Asn1EncodableVector v3 = new Asn1EncodableVector();
+            Asn1EncodableVector attribute = new Asn1EncodableVector();
+            attribute.Add(id);
+            Asn1EncodableVector values = new Asn1EncodableVector();
             seq = (Asn1Sequence)ins.ReadObject();
-            v3.Add(seq);
-            v2.Add(new DerSet(v3));
+            values.Add(seq);
+            attribute.Add(new DerSet(values));
             Asn1EncodableVector unauthAtt = new Asn1EncodableVector();
-            unauthAtt.Add(new DerSequence(v2));
+            unauthAtt.Add(new DerSequence(attribute));
             return unauthAtt;
             #endregion
 
