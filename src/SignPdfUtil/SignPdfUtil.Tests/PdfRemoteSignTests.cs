@@ -33,7 +33,7 @@ namespace SignPdfUtil.Tests
             return new X509Certificate2("data/signer.p12", "1234", X509KeyStorageFlags.Exportable);
         }
 
-        // The checks of a signed PDF that every signing job shares.
+        // The checks of a signed PDF that every signing test shares.
         private static void AssertSigned(byte[] signed, X509Certificate2 cert)
         {
             Assert.Equal(Pdf, signed.Take(Pdf.Length));
